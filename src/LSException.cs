@@ -1,0 +1,87 @@
+using System;
+using System.Security.Permissions;
+
+//---------------------------------------
+[Serializable]
+	public partial class LSException : ApplicationException
+	{
+		/// <summary>
+		/// Engine handle captured at the failure. Code, type and line are read from it each time
+		/// they are asked for, so they reflect the engine's current error state.
+		/// </summary>
+		private unsafe void* m_eng;
+
+//---------------------------------------
+		protected LSException(System.Runtime.Serialization.SerializationInfo info,
+			System.Runtime.Serialization.StreamingContext context) : base(info, context) {
+		}
+
+//---------------------------------------
+    // constructor for internal (C#) use
+		public unsafe LSException( void *e ) {
+			m_eng = e;
+		}
+
+//---------------------------------------
+	// override Exception.Message
+		public override string Message
+		{
+			get
+			{
+				return GetMsg();
+			}
+		}
+
+//---------------------------------------
+		public string GetMessage()
+		{
+			return GetMsg();
+		}
+
+//---------------------------------------
+		public unsafe int GetRC()
+		{
+			void* e;
+			e = m_eng;
+			// A null handle returns 0 without calling native code. The deserialization constructor
+			// never sets the handle, so it stays null.
+			if (e == null)
+			{
+				return 0;
+			}
+			else
+			{
+				return Module1.lsGetExceptRC(e);
+			}
+		}
+
+//---------------------------------------
+		public unsafe int GetExceptType()
+		{
+			void* e;
+			e = m_eng;
+			if (e == null)
+			{
+				return 0;
+			}
+			else
+			{
+				return (int)Module1.lsGetExceptType(e);
+			}
+		}
+
+//---------------------------------------
+		public unsafe int GetReadLineno()
+		{
+			void* e;
+			e = m_eng;
+			if (e == null)
+			{
+				return 0;
+			}
+			else
+			{
+				return Module1.lsGetExceptLineno(e);
+			}
+		}
+	}  // class LSException
