@@ -39,6 +39,23 @@ using System.Security.Permissions;
 		}
 
 //---------------------------------------
+		public unsafe string GetMsg()
+		{
+			void* e;
+			e = m_eng;
+			// Like GetRC, a null handle gives an empty text without calling native code.
+			if (e == null)
+			{
+				return "";
+			}
+			sbyte* buffer = (sbyte*)Module1.malloc(1024);
+			Module1.lsGetExceptMsgA(e, buffer, 1024);
+			string s = new string(buffer);
+			Module1.free(buffer);
+			return s;
+		}
+
+//---------------------------------------
 		public unsafe int GetRC()
 		{
 			void* e;

@@ -25,6 +25,25 @@ using System.Security.Permissions;
         }
 
 //------------------------------------
+        public void Init( string config ) {
+            unsafe {
+                void* e;
+                sbyte* config_ptr;
+                IntPtr intPtr = Marshal.StringToHGlobalAnsi(config);
+                config_ptr = (sbyte*)intPtr.ToPointer();
+                // An empty text names no config file. The handle is kept even when the engine
+                // refuses the config file, so the exception can read the error from it.
+                int rc = Module1.lsInitA(&e, config_ptr);
+                Marshal.FreeHGlobal((IntPtr)config_ptr);
+                m_eng = e;
+                if (rc != 0) {
+                    throw new LSException(m_eng);
+                }
+            }
+            return;
+        }
+
+//------------------------------------
         public void InitLSX() {
             // A nonzero return is an engine error. The exception keeps this handle so it can later
             // read the code, type and line from the engine.
@@ -102,6 +121,28 @@ using System.Security.Permissions;
             return;
         }
         
+//------------------------------------
+        public int CallStr( string s ) {
+            unsafe {
+                int rc, term;
+                sbyte* s_ptr;
+                IntPtr intPtr = Marshal.StringToHGlobalAnsi(s);
+                s_ptr = (sbyte*)intPtr.ToPointer();
+                rc = Module1.lsCallStrA(m_eng, &term, s_ptr);
+                Marshal.FreeHGlobal((IntPtr)s_ptr);
+                // Same 0/1 rule as Main: 1 answers the goal term with its bindings, and the call
+                // stays open for Redo.
+                switch (rc) {
+                    case 0:
+                        return 0;
+                    case 1:
+                        return term;
+                    default:
+                        throw new LSException(m_eng);
+                }
+            }
+        }
+
 //------------------------------------
         public int Redo() {
             int rc = Module1.lsRedo(m_eng);
@@ -274,7 +315,7 @@ using System.Security.Permissions;
                 // The buffer is sized from the engine's own length report plus one byte for the
                 // terminator.
                 buffer = (sbyte*)Module1.malloc((uint)(Module1.lsStrTermLen(m_eng, term)+1));
-                if (Module1.lsGetTerm(m_eng, term, cTYPE.lsSTR, buffer) != 0) {
+                if (Module1.lsGetTerm(m_eng, term, dLSTYPE.dASTR, buffer) != 0) {
                     Module1.free(buffer);
                     throw new LSException(m_eng);
                 }
@@ -285,12 +326,48 @@ using System.Security.Permissions;
         }
 
 //------------------------------------
+        public void AddPred( string name, int arity, PrologPredicate pred ) {
+            unsafe {
+                sbyte* name_ptr;
+                // The record is native memory that the engine hands back to PredCallback. Its
+                // GCHandles keep the delegate alive until Cleanup frees them.
+                DExtPred* ep = (DExtPred*)Module1.malloc((uint)sizeof(DExtPred));
+                ep->pred = GCHandle.ToIntPtr(GCHandle.Alloc(pred));
+                ep->server = GCHandle.ToIntPtr(GCHandle.Alloc(this));
+                ep->next = EpList;
+                EpList = ep;
+                IntPtr intPtr = Marshal.StringToHGlobalAnsi(name);
+                name_ptr = (sbyte*)intPtr.ToPointer();
+                int rc = Module1.lsAddPredA(m_eng, name_ptr, arity, &PredCallback, ep);
+                Marshal.FreeHGlobal((IntPtr)name_ptr);
+                if (rc != 0) {
+                    throw new LSException(m_eng);
+                }
+            }
+            return;
+        }
+
+//------------------------------------
+        // The one native callback of every added predicate, a static method, so it stays
+        // alive. An exception must not cross the native engine, so it fails the call.
+        [UnmanagedCallersOnly]
+        private static int PredCallback(void* data) {
+            DExtPred* ep = (DExtPred*)data;
+            try {
+                PrologPredicate pred = (PrologPredicate)GCHandle.FromIntPtr(ep->pred).Target;
+                return pred((LogicServer)GCHandle.FromIntPtr(ep->server).Target) ? 1 : 0;
+            } catch (Exception) {
+                return 0;
+            }
+        }
+
+//------------------------------------
         public string GetStrParm(int num) {
             unsafe {
                 sbyte* buffer;
                 // Sized from lsStrParmLen plus one byte for the terminator, as in GetStrTerm.
                 buffer = (sbyte*)Module1.malloc((uint)(Module1.lsStrParmLen(m_eng, num)+1));
-                if (Module1.lsGetParm(m_eng, num, cTYPE.lsSTR, buffer) != 0) {
+                if (Module1.lsGetParm(m_eng, num, dLSTYPE.dASTR, buffer) != 0) {
                     Module1.free(buffer);
                     throw new LSException(m_eng);
                 }
@@ -325,9 +402,9 @@ using System.Security.Permissions;
                 sbyte* s_ptr;
                 IntPtr intPtr = Marshal.StringToHGlobalAnsi(s);
                 s_ptr = (sbyte*)intPtr.ToPointer();
-                // lsSTR unifies the text as a string. UnifyAtomParm passes lsATOM for the same
+                // dASTR unifies the text as a string. UnifyAtomParm passes dAATOM for the same
                 // text instead.
-                rc = Module1.lsUnifyParm(m_eng, num, cTYPE.lsSTR, s_ptr);
+                rc = Module1.lsUnifyParm(m_eng, num, dLSTYPE.dASTR, s_ptr);
                 Marshal.FreeHGlobal((IntPtr)s_ptr);
                 switch (rc) {
                     case 0:
@@ -346,7 +423,7 @@ using System.Security.Permissions;
                 sbyte* s_ptr;
                 IntPtr intPtr = Marshal.StringToHGlobalAnsi(s);
                 s_ptr = (sbyte*)intPtr.ToPointer();
-                rc = Module1.lsUnifyParm(m_eng, num, cTYPE.lsATOM, s_ptr);
+                rc = Module1.lsUnifyParm(m_eng, num, dLSTYPE.dAATOM, s_ptr);
                 Marshal.FreeHGlobal((IntPtr)s_ptr);
                 switch (rc) {
                     case 0:
@@ -387,7 +464,7 @@ using System.Security.Permissions;
                     throw new LSException(m_eng);
                 }
                 buffer = (sbyte*)Module1.malloc((uint)(len+1));
-                if (Module1.lsGetArg(m_eng, term, num, cTYPE.lsSTR, buffer) != 0) {
+                if (Module1.lsGetArg(m_eng, term, num, dLSTYPE.dASTR, buffer) != 0) {
                     Module1.free(buffer);
                     throw new LSException(m_eng);
                 }
@@ -420,6 +497,22 @@ using System.Security.Permissions;
                 Marshal.FreeHGlobal((IntPtr)RuntimeID_ptr);
                 return result;
             }
+        }
+
+//------------------------------------
+        private void Cleanup() {
+            if (m_eng != null) {
+                Close();
+            }
+            // The records are released only after the engine is closed, as it may still call them.
+            while (EpList != null) {
+                DExtPred* ep = EpList;
+                EpList = ep->next;
+                GCHandle.FromIntPtr(ep->pred).Free();
+                GCHandle.FromIntPtr(ep->server).Free();
+                Module1.free(ep);
+            }
+            return;
         }
 
 //------------------------------------

@@ -67,3 +67,54 @@ using System.Security;
       dMOD   = 11,
       dGOAL  = 12,
     };
+
+    // the record of one predicate added from C#, chained on LogicServer.EpList: GCHandles of
+    // the delegate and of its LogicServer, which the engine hands back to the callback
+    internal unsafe struct DExtPred
+    {
+      public nint pred;
+      public nint server;
+      public DExtPred* next;
+    };
+
+    // the native engine's calls
+    internal static unsafe class Module1
+    {
+      [DllImport("lsapi")] public static extern int lsInitA(void** e, sbyte* config);
+      [DllImport("lsapi")] public static extern int lsInitLSX(void* e, void* data);
+      [DllImport("lsapi")] public static extern int lsAddLSXA(void* e, sbyte* name, void* data);
+      [DllImport("lsapi")] public static extern int lsLoadA(void* e, sbyte* file);
+      [DllImport("lsapi")] public static extern int lsMain(void* e);
+      [DllImport("lsapi")] public static extern int lsReset(void* e);
+      [DllImport("lsapi")] public static extern int lsClose(void* e);
+      [DllImport("lsapi")] public static extern int lsCallStrA(void* e, int* term, sbyte* s);
+      [DllImport("lsapi")] public static extern int lsRedo(void* e);
+      [DllImport("lsapi")] public static extern int lsClearCall(void* e);
+      [DllImport("lsapi")] public static extern int lsAsserta(void* e, int term);
+      [DllImport("lsapi")] public static extern int lsAssertz(void* e, int term);
+      [DllImport("lsapi")] public static extern int lsRetract(void* e, int term);
+      [DllImport("lsapi")] public static extern int lsAssertaStrA(void* e, sbyte* s);
+      [DllImport("lsapi")] public static extern int lsAssertzStrA(void* e, sbyte* s);
+      [DllImport("lsapi")] public static extern int lsRetractStrA(void* e, sbyte* s);
+      [DllImport("lsapi")] public static extern int lsTermToStrA(void* e, int term, sbyte* s, int len);
+      [DllImport("lsapi")] public static extern int lsTermToStrQA(void* e, int term, sbyte* s, int len);
+      [DllImport("lsapi")] public static extern int lsStrTermLen(void* e, int term);
+      [DllImport("lsapi")] public static extern pLSTYPE lsGetTermType(void* e, int term);
+      [DllImport("lsapi")] public static extern int lsGetTerm(void* e, int term, dLSTYPE type, void* p);
+      [DllImport("lsapi")] public static extern pLSTYPE lsGetArgType(void* e, int term, int num);
+      [DllImport("lsapi")] public static extern int lsStrArgLen(void* e, int term, int num);
+      [DllImport("lsapi")] public static extern int lsGetArg(void* e, int term, int num, dLSTYPE type, void* p);
+      [DllImport("lsapi")] public static extern int lsGetTail(void* e, int term);
+      [DllImport("lsapi")] public static extern int lsAddPredA(void* e, sbyte* name, int arity, delegate* unmanaged<void*, int> f, void* data);
+      [DllImport("lsapi")] public static extern int lsGetParm(void* e, int num, dLSTYPE type, void* p);
+      [DllImport("lsapi")] public static extern int lsStrParmLen(void* e, int num);
+      [DllImport("lsapi")] public static extern pLSTYPE lsGetParmType(void* e, int num);
+      [DllImport("lsapi")] public static extern int lsUnifyParm(void* e, int num, dLSTYPE type, void* p);
+      [DllImport("lsapi")] public static extern int RegisterRuntime(void* e, uint method, sbyte* proxies, sbyte* id);
+      [DllImport("lsapi")] public static extern int lsGetExceptRC(void* e);
+      [DllImport("lsapi")] public static extern exLSTYPE lsGetExceptType(void* e);
+      [DllImport("lsapi")] public static extern int lsGetExceptLineno(void* e);
+      [DllImport("lsapi")] public static extern int lsGetExceptMsgA(void* e, sbyte* s, int len);
+      [DllImport("libc")] public static extern void* malloc(nuint size);
+      [DllImport("libc")] public static extern void free(void* p);
+    }
