@@ -389,10 +389,11 @@ int lsUnifyParm(void *h, int num, int type, void *s) {
 /* The runtime registration is a licence check: it always refuses and changes nothing. */
 int RegisterRuntime(void *h, unsigned method, char *proxies, char *id) { return -1; }
 
-int lsGetExceptRC(void *h) { return ((eng *)h)->rc; }
-int lsGetExceptType(void *h) { return ((eng *)h)->type; }
-int lsGetExceptLineno(void *h) { return ((eng *)h)->line; }
+int lsGetExceptRC(void *h) { return h ? ((eng *)h)->rc : -1; }
+int lsGetExceptType(void *h) { return h ? ((eng *)h)->type : -1; }
+int lsGetExceptLineno(void *h) { return h ? ((eng *)h)->line : -1; }
 int lsGetExceptMsgA(void *h, char *buf, int len) {
+  if (!h) return -1;
   snprintf(buf, len, "%s", ((eng *)h)->msg);
   return 0;
 }
