@@ -39,8 +39,9 @@ static const char *boot = "forall(member(C, ["
   "(add(M, (:- G)) :- !, ignore(M:G)),"
   "(add(M, T) :- assertz(M:T)),"
   "(lsxs(M, F) :- read_file_to_string(F, T, []), split_string(T, \"\\n\", \" \\t\\r\", Ls),"
-  "  forall((member(L, Ls), split_string(L, \"=\", \" \\t\", [\"lsx\", V])), (term_string(X, V), lsx(M, X)))),"
-  "(lsx(M, X) :- load_foreign_library(lsx:X), shlib:current_library(X, _, _, L, _), add_import_module(M, L, start))"
+  "  forall((member(L, Ls), split_string(L, \"=\", \" \\t\", [\"lsx\", V])), lsx(M, V))),"
+  "(lsx(M, V) :- term_string(X, V), load_foreign_library(lsx:X), shlib:current_library(X, _, _, L, _),"
+  "  add_import_module(M, L, start))"
   "]), assertz(lsapi:C))";
 
 static void start(void) {
@@ -201,13 +202,19 @@ int lsReset(void *h) {
   LEAVE(0);
 }
 
+/* calls the helper how(Module, s): 0, or -1 with a LOAD error recorded */
+static int helper(eng *e, const char *how, const char *s) {
+  term_t a = PL_new_term_refs(2);
+  int r;
+  PL_put_atom(a, e->m);
+  PL_put_chars(a + 1, PL_ATOM | REP_UTF8, (size_t)-1, s);
+  r = run(e, LOAD, PL_predicate(how, 2, "lsapi"), a);
+  return r < 0 ? r : r ? 0 : fault(e, LOAD, 0, "cannot load %s", s);
+}
+
 int lsLoadA(void *h, char *file) {
   ENTER(1);
-  term_t a = PL_new_term_refs(2);
-  PL_put_atom(a, e->m);
-  PL_put_chars(a + 1, PL_ATOM | REP_UTF8, (size_t)-1, file);
-  int r = run(e, LOAD, PL_predicate("load", 2, "lsapi"), a);
-  LEAVE(r < 0 ? r : 0);
+  LEAVE(helper(e, "load", file));
 }
 
 int lsMain(void *h) {
@@ -215,24 +222,14 @@ int lsMain(void *h) {
   LEAVE(run(e, EXEC, PL_pred(PL_new_functor(PL_new_atom("main"), 0), e->mod), 0));
 }
 
-static int lsx(eng *e, const char *spec, const char *how) {
-  term_t a = PL_new_term_refs(2);
-  int r = 1;
-  PL_put_atom(a, e->m);
-  if (!strcmp(how, "lsx")) r = text(e, spec, a + 1);
-  else PL_put_chars(a + 1, PL_ATOM | REP_UTF8, (size_t)-1, spec);
-  if (r == 1) r = run(e, LOAD, PL_predicate(how, 2, "lsapi"), a);
-  return r < 0 ? r : r ? 0 : fault(e, LOAD, 0, "cannot load %s", spec);
-}
-
 int lsInitLSX(void *h, void *data) {
   ENTER(1);
-  LEAVE(e->config ? lsx(e, e->config, "lsxs") : 0);
+  LEAVE(e->config ? helper(e, "lsxs", e->config) : 0);
 }
 
 int lsAddLSXA(void *h, char *name, void *data) {
   ENTER(1);
-  LEAVE(lsx(e, name, "lsx"));
+  LEAVE(helper(e, "lsx", name));
 }
 
 //------------------------------------
