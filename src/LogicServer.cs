@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Security.Permissions;
 
 //------------------------------------
 	public unsafe partial class LogicServer : IDisposable

@@ -1,8 +1,4 @@
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.ComTypes;
-using System.Diagnostics.CodeAnalysis;
-using System.Security.Permissions;
-using System.Security;
 
 
     // delegate arules calls in order to call .NET prolog call back
