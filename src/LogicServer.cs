@@ -515,7 +515,7 @@ using System.Runtime.InteropServices;
         }
 
 //------------------------------------
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             // Cleanup runs only on explicit disposal. The disposing=false path does nothing.
             if (disposing)
