@@ -40,15 +40,13 @@ using System;
 //---------------------------------------
 		public unsafe string GetMsg()
 		{
-			void* e;
-			e = m_eng;
 			// Like GetRC, a null handle gives an empty text without calling native code.
-			if (e == null)
+			if (m_eng == null)
 			{
 				return "";
 			}
 			sbyte* buffer = (sbyte*)Module1.malloc(1024);
-			Module1.lsGetExceptMsgA(e, buffer, 1024);
+			Module1.lsGetExceptMsgA(m_eng, buffer, 1024);
 			string s = new string(buffer);
 			Module1.free(buffer);
 			return s;
@@ -57,47 +55,41 @@ using System;
 //---------------------------------------
 		public unsafe int GetRC()
 		{
-			void* e;
-			e = m_eng;
 			// A null handle returns 0 without calling native code. The deserialization constructor
 			// never sets the handle, so it stays null.
-			if (e == null)
+			if (m_eng == null)
 			{
 				return 0;
 			}
 			else
 			{
-				return Module1.lsGetExceptRC(e);
+				return Module1.lsGetExceptRC(m_eng);
 			}
 		}
 
 //---------------------------------------
 		public unsafe int GetExceptType()
 		{
-			void* e;
-			e = m_eng;
-			if (e == null)
+			if (m_eng == null)
 			{
 				return 0;
 			}
 			else
 			{
-				return (int)Module1.lsGetExceptType(e);
+				return (int)Module1.lsGetExceptType(m_eng);
 			}
 		}
 
 //---------------------------------------
 		public unsafe int GetReadLineno()
 		{
-			void* e;
-			e = m_eng;
-			if (e == null)
+			if (m_eng == null)
 			{
 				return 0;
 			}
 			else
 			{
-				return Module1.lsGetExceptLineno(e);
+				return Module1.lsGetExceptLineno(m_eng);
 			}
 		}
 	}  // class LSException
