@@ -28,8 +28,7 @@ using System.Runtime.InteropServices;
             unsafe {
                 void* e;
                 sbyte* config_ptr;
-                IntPtr intPtr = Marshal.StringToHGlobalAnsi(config);
-                config_ptr = (sbyte*)intPtr.ToPointer();
+                config_ptr = (sbyte*)Marshal.StringToHGlobalAnsi(config);
                 // An empty text names no config file. The handle is kept even when the engine
                 // refuses the config file, so the exception can read the error from it.
                 int rc = Module1.lsInitA(&e, config_ptr);
@@ -59,8 +58,7 @@ using System.Runtime.InteropServices;
                 // The native A entry points take narrow char pointers, so the text is copied to
                 // unmanaged ANSI memory. Characters outside the system code page may not survive
                 // the conversion.
-                IntPtr intPtr = Marshal.StringToHGlobalAnsi(s);
-				s_ptr = (sbyte*)intPtr.ToPointer();
+				s_ptr = (sbyte*)Marshal.StringToHGlobalAnsi(s);
                 int rc = Module1.lsAddLSXA(m_eng, s_ptr, null); // pDATA=null
                 // Freed before rc is checked so the copy is released on both paths. The exception
                 // reads its details from the engine, not from this string.
@@ -76,8 +74,7 @@ using System.Runtime.InteropServices;
         public void Load( string xplfile ) {
             unsafe {
                 sbyte* file_ptr;
-                IntPtr intPtr = Marshal.StringToHGlobalAnsi(xplfile);
-                file_ptr = (sbyte*)intPtr.ToPointer();
+                file_ptr = (sbyte*)Marshal.StringToHGlobalAnsi(xplfile);
                 int rc = Module1.lsLoadA(m_eng, file_ptr);
                 Marshal.FreeHGlobal((IntPtr)file_ptr);
                 if (rc != 0) {
@@ -125,8 +122,7 @@ using System.Runtime.InteropServices;
             unsafe {
                 int rc, term;
                 sbyte* s_ptr;
-                IntPtr intPtr = Marshal.StringToHGlobalAnsi(s);
-                s_ptr = (sbyte*)intPtr.ToPointer();
+                s_ptr = (sbyte*)Marshal.StringToHGlobalAnsi(s);
                 rc = Module1.lsCallStrA(m_eng, &term, s_ptr);
                 Marshal.FreeHGlobal((IntPtr)s_ptr);
                 // Same 0/1 rule as Main: 1 answers the goal term with its bindings, and the call
@@ -201,8 +197,7 @@ using System.Runtime.InteropServices;
         public void AssertaStr( string s ) {
             unsafe {
                 sbyte* s_ptr;
-                IntPtr intPtr = Marshal.StringToHGlobalAnsi(s);
-                s_ptr = (sbyte*)intPtr.ToPointer();
+                s_ptr = (sbyte*)Marshal.StringToHGlobalAnsi(s);
                 int rc = Module1.lsAssertaStrA(m_eng, s_ptr);
                 // Released before the result is checked, so no path leaks the copy.
                 Marshal.FreeHGlobal((IntPtr)s_ptr);
@@ -217,8 +212,7 @@ using System.Runtime.InteropServices;
         public void AssertzStr(string s) {
             unsafe {
                 sbyte* s_ptr;
-                IntPtr intPtr = Marshal.StringToHGlobalAnsi(s);
-                s_ptr = (sbyte*)intPtr.ToPointer();
+                s_ptr = (sbyte*)Marshal.StringToHGlobalAnsi(s);
                 int rc = Module1.lsAssertzStrA(m_eng, s_ptr);
                 Marshal.FreeHGlobal((IntPtr)s_ptr);
                 if (rc != 0) {
@@ -233,8 +227,7 @@ using System.Runtime.InteropServices;
             unsafe {
                 int rc;
                 sbyte* s_ptr;
-                IntPtr intPtr = Marshal.StringToHGlobalAnsi(s);
-                s_ptr = (sbyte*)intPtr.ToPointer();
+                s_ptr = (sbyte*)Marshal.StringToHGlobalAnsi(s);
                 rc = Module1.lsRetractStrA(m_eng, s_ptr);
                 Marshal.FreeHGlobal((IntPtr)s_ptr);
                 // Same 0/1 rule as Main, applied only after the string copy is freed.
@@ -335,8 +328,7 @@ using System.Runtime.InteropServices;
                 ep->server = GCHandle.ToIntPtr(GCHandle.Alloc(this));
                 ep->next = EpList;
                 EpList = ep;
-                IntPtr intPtr = Marshal.StringToHGlobalAnsi(name);
-                name_ptr = (sbyte*)intPtr.ToPointer();
+                name_ptr = (sbyte*)Marshal.StringToHGlobalAnsi(name);
                 int rc = Module1.lsAddPredA(m_eng, name_ptr, arity, &PredCallback, ep);
                 Marshal.FreeHGlobal((IntPtr)name_ptr);
                 if (rc != 0) {
@@ -399,8 +391,7 @@ using System.Runtime.InteropServices;
             unsafe {
                 int rc;
                 sbyte* s_ptr;
-                IntPtr intPtr = Marshal.StringToHGlobalAnsi(s);
-                s_ptr = (sbyte*)intPtr.ToPointer();
+                s_ptr = (sbyte*)Marshal.StringToHGlobalAnsi(s);
                 // dASTR unifies the text as a string. UnifyAtomParm passes dAATOM for the same
                 // text instead.
                 rc = Module1.lsUnifyParm(m_eng, num, dLSTYPE.dASTR, s_ptr);
@@ -420,8 +411,7 @@ using System.Runtime.InteropServices;
             unsafe {
                 int rc;
                 sbyte* s_ptr;
-                IntPtr intPtr = Marshal.StringToHGlobalAnsi(s);
-                s_ptr = (sbyte*)intPtr.ToPointer();
+                s_ptr = (sbyte*)Marshal.StringToHGlobalAnsi(s);
                 rc = Module1.lsUnifyParm(m_eng, num, dLSTYPE.dAATOM, s_ptr);
                 Marshal.FreeHGlobal((IntPtr)s_ptr);
                 switch (rc) {
