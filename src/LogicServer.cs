@@ -294,7 +294,7 @@ using System.Runtime.InteropServices;
             int t = (int)Module1.lsGetTermType(m_eng, term);
             // -1 is the error value, the same as pERR in pLSTYPE. Other values are returned
             // unchanged.
-            if (t == -1) {
+            if (t == (int)pLSTYPE.pERR) {
                 throw new LSException(m_eng);
             }
             return t;
@@ -371,7 +371,7 @@ using System.Runtime.InteropServices;
 //------------------------------------
         public int GetParmType(int num) {
             int t = (int)Module1.lsGetParmType(m_eng, num);
-            if (t == -1) {
+            if (t == (int)pLSTYPE.pERR) {
                 throw new LSException(m_eng);
             }
             return t;
@@ -427,7 +427,7 @@ using System.Runtime.InteropServices;
 //------------------------------------
         public int GetArgType(int term, int num) {
             int t = (int)Module1.lsGetArgType(m_eng, term, num);
-            if (t == -1) {
+            if (t == (int)pLSTYPE.pERR) {
                 throw new LSException(m_eng);
             }
             return t;
