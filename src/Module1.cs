@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
     // delegate arules calls in order to call .NET prolog call back
     // This is a delegate type, from which you can create a delegate object that can encapsulate a method with a specific signature. A delegate object encapsulates a callable entity.
     [return: MarshalAs(UnmanagedType.U1)]
-    public delegate bool PrologPredicate(LogicServer CtrLPtr);
+    public delegate bool PrologPredicate(LogicServer ls);
 
     /// <summary>
     /// Members take implicit values in order, from BADENG = 0 to UNKNOWN = 9. Reordering or
